@@ -11,7 +11,6 @@ player.Position = new Vector3(270f, -1218f, 36.95f);
 // The track runs along X; StopPositionA of Strawberry is at X 277.61.
 Vehicle train = World.CreateVehicle(new Model(VehicleHash.Metrotrain), new Vector3(207f, -1210.1f, 36.95f));
 train.ForwardVector = new Vector3(1f, 0f, 0f);
-train.RightVector = new Vector3(0f, -1f, 0f);
 
 var script = new SubwayAnnouncerV4();
 
@@ -26,9 +25,9 @@ void Run(string stage, float speed, Func<bool> until)
     }
 }
 
-int stopTime = 0;
 Run("approaching", 10f, () => train.Position.X >= 277.61f);
-Run("stopped", 0f, () => (stopTime += script.Interval) > 6000);
+int leaveTime = Game.GameTime + 6000;
+Run("stopped", 0f, () => Game.GameTime >= leaveTime);
 Run("departing", 15f, () => train.Position.X > 350f);
 script.Abort();
 Console.WriteLine($"{Game.GameTime,6} ms: aborted");

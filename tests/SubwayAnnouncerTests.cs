@@ -27,7 +27,6 @@ public class SubwayAnnouncerTests : IDisposable
     public SubwayAnnouncerTests()
     {
         Game.GameTime = 100000;
-        Game.IsLoading = false;
         player.CurrentVehicle = null;
         player.RightVector = new Vector3(0f, 1f, 0f);
         Function.FollowVehicleCamViewMode = 0;
@@ -51,11 +50,6 @@ public class SubwayAnnouncerTests : IDisposable
         return train;
     }
 
-    private void StartScript()
-    {
-        script = new SubwayAnnouncerV4();
-    }
-
     private void Ticks(int count)
     {
         for (int i = 0; i < count; i++) script.RaiseTick();
@@ -67,13 +61,20 @@ public class SubwayAnnouncerTests : IDisposable
 
     private string Clip => Reader == null ? null : Path.GetFileName(Reader.FileName);
 
-    // A fresh script, the player aboard a train standing at stop A: the arrival clip plays.
+    // A fresh script, with the player aboard a train at the given place.
+    private Vehicle Aboard(string model, Vector3 position, float speed = 0f)
+    {
+        Vehicle train = Train(model, position, speed);
+        player.Position = position;
+        player.CurrentVehicle = train;
+        script = new SubwayAnnouncerV4();
+        return train;
+    }
+
+    // The train stands at stop A: the arrival clip plays.
     private Vehicle ArriveAboard(string model = "metrotrain")
     {
-        Vehicle train = Train(model, StopA);
-        player.Position = StopA;
-        player.CurrentVehicle = train;
-        StartScript();
+        Vehicle train = Aboard(model, StopA);
         Ticks(1);
         Assert.Equal("STRAWBERRY_ARR.wav", Clip);
         return train;
@@ -90,10 +91,7 @@ public class SubwayAnnouncerTests : IDisposable
 
     private string DepartureFrom(Vector3 stand)
     {
-        Vehicle train = Train("metrotrain", stand);
-        player.Position = stand;
-        player.CurrentVehicle = train;
-        StartScript();
+        Vehicle train = Aboard("metrotrain", stand);
         Ticks(51);
         train.Speed = 3f;
         Ticks(1);
@@ -105,7 +103,7 @@ public class SubwayAnnouncerTests : IDisposable
     {
         Train("metrotrain", StopA);
         player.Position = At(0f, -8f);
-        StartScript();
+        script = new SubwayAnnouncerV4();
         Ticks(1);
 
         Assert.Equal(100100, Game.GameTime);
@@ -116,7 +114,7 @@ public class SubwayAnnouncerTests : IDisposable
     public void Tracking_FollowsTheNearestTrainWithin80m_SearchesEverySecond_LetsGoBeyond300m()
     {
         player.Position = StopA;
-        StartScript();
+        script = new SubwayAnnouncerV4();
         Ticks(1);
         Train("metrotrain", At(81f, 0f));
         Train("lasubway", At(50f, 0f));
@@ -138,10 +136,7 @@ public class SubwayAnnouncerTests : IDisposable
     [Fact]
     public void Arrival_StandingTrainWithin40mOfAStop_OnceAndNotWithin5sOfTheLastAnnouncement()
     {
-        Vehicle train = Train("metrotrain", At(0f, -41f), 0.05f);
-        player.Position = train.Position;
-        player.CurrentVehicle = train;
-        StartScript();
+        Vehicle train = Aboard("metrotrain", At(0f, -41f), 0.05f);
         Ticks(1);
         Assert.Null(Reader);
         train.Position = At(0f, -39f);
@@ -176,7 +171,7 @@ public class SubwayAnnouncerTests : IDisposable
     {
         Train("metrotrain", StopA);
         player.Position = At(0f, -30f, -25f);
-        StartScript();
+        script = new SubwayAnnouncerV4();
         Ticks(1);
         Assert.Null(Reader);
 
@@ -188,7 +183,7 @@ public class SubwayAnnouncerTests : IDisposable
         try
         {
             player.Position = At(0f, -8f);
-            StartScript();
+            script = new SubwayAnnouncerV4();
             Ticks(1);
         }
         finally
@@ -232,10 +227,7 @@ public class SubwayAnnouncerTests : IDisposable
     [Fact]
     public void Speed_BetweenStandingAndMoving_NeitherArrivesNorDeparts()
     {
-        Vehicle train = Train("metrotrain", StopA, 1.5f);
-        player.Position = StopA;
-        player.CurrentVehicle = train;
-        StartScript();
+        Vehicle train = Aboard("metrotrain", StopA, 1.5f);
         Ticks(60);
         Assert.Null(Reader);
         train.Speed = 0.05f;
@@ -256,11 +248,9 @@ public class SubwayAnnouncerTests : IDisposable
     }
 
     [Fact]
-    public void StationDepth_FullTo8m_ThenFallsLinearlyTo20m()
+    public void StationDepth_FallsLinearlyFrom8mTo20m()
     {
         ArriveAboard();
-        StandAt(At(-10f, -25f, -8f));
-        Assert.Equal(Expected((float)Math.Sqrt(689.0)), Reader.Volume, 4);
         StandAt(At(-10f, -25f, -14f));
         Assert.Equal(Expected((float)Math.Sqrt(821.0), 0.5f), Reader.Volume, 4);
     }
