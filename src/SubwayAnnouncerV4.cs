@@ -209,8 +209,7 @@ public class SubwayAnnouncerV4 : Script
         if (isNearTrain && stationFactor <= 0.01f) stationFactor = 1.0f;
 
         // 3. EXTERIOR FALLOFF
-        float maxRadius = stationCheckHorizontalRadius;
-        float normalizedDist = Math.Max(0f, Math.Min(1f, distToTrainBody / maxRadius));
+        float normalizedDist = Math.Max(0f, Math.Min(1f, distToTrainBody / stationCheckHorizontalRadius));
         // The fourth-power curve keeps volume high near the train and drops it fast. At 45 m,
         // normalized distance is 0.5, so the factor is 0.5^4 = 0.0625. At 90 m and beyond it is 0.
         float distFactor = (float)Math.Pow(1.0f - normalizedDist, 4.0);
